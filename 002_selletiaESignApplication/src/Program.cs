@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Web.Http.SelfHost;
 using System.Web.Http;
 using System.Net.Http;
+using System.Threading;
 using selletia.Common.Utils;
 
 namespace selletia.ESign.Application
@@ -26,6 +27,12 @@ namespace selletia.ESign.Application
             // Request bodies up to 50 MB (52428800 = 50 * 1024 * 1024) are accepted, so large
             // documents can be posted for signing.
             config.MaxReceivedMessageSize = 52428800;
+            // Mono's self-host keeps a pool thread waiting for each of the MaxConcurrentRequests
+            // receives, so the pool gets threads beyond those for the controllers' calls to the gateway.
+            int workerThreads, completionPortThreads;
+            ThreadPool.GetMaxThreads(out workerThreads, out completionPortThreads);
+            ThreadPool.SetMaxThreads(Math.Max(workerThreads, 2 * config.MaxConcurrentRequests), completionPortThreads);
+            ThreadPool.SetMinThreads(config.MaxConcurrentRequests + Environment.ProcessorCount, completionPortThreads);
             using (HttpSelfHostServer server = new HttpSelfHostServer(config))
             {
                 // The local service is opened before the internet check and stays open until the

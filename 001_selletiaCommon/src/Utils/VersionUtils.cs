@@ -2,6 +2,7 @@ using selletia.Common.Models;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -16,10 +17,11 @@ namespace selletia.Common.Utils
     /// </summary>
     public static class VersionUtils
     {
-        public const string HOST_ADDRESS_VERSION_INFO = "https://updates.example/Setups/XML/version-info.xml";
-        public const string HOST_ADDRESS = "https://updates.example/Setups/";
+        // The update host's addresses can be pointed elsewhere from the exe's config (appSettings).
+        public static readonly string HOST_ADDRESS_VERSION_INFO = Setting("HOST_ADDRESS_VERSION_INFO", "https://updates.example/Setups/XML/version-info.xml");
+        public static readonly string HOST_ADDRESS = Setting("HOST_ADDRESS", "https://updates.example/Setups/");
         public const string FILE_VERSION_INFO_NAME = "version-info.xml";
-        public const string HOST_ADDRESS_INTERNET = "updates.example";
+        public static readonly string HOST_ADDRESS_INTERNET = Setting("HOST_ADDRESS_INTERNET", "updates.example");
         public const string UPDATE_FILE_NAME = "update.txt";
         public const string TEMP_DIR = "Program1_Temp";
         public const string TOOLUPDATEIDOC = "ToolUpdateIdoc";
@@ -198,6 +200,11 @@ namespace selletia.Common.Utils
             if (!fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("File name is outside the update folder: " + fileName);
             return fullPath;
+        }
+
+        private static string Setting(string name, string defaultValue)
+        {
+            return ConfigurationManager.AppSettings[name] ?? defaultValue;
         }
 
         public static void CreateTempDirectory()

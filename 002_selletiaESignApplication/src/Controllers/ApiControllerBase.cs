@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
@@ -64,9 +65,9 @@ namespace selletia.ESign.Application.Controllers
         public String Ft_WhereClause = "";
 
         /// <summary>
-        /// Xac dinh IP Address of iSignGate Master Server
+        /// Xac dinh IP Address of iSignGate Master Server; the exe's config (appSettings) can point it elsewhere
         /// </summary>
-        public string AddressMasterServerAPIsBase = "https://signgate.example/Real.SignGate.V10.WA/";
+        public string AddressMasterServerAPIsBase = ConfigurationManager.AppSettings["AddressMasterServerAPIsBase"] ?? "https://signgate.example/Real.SignGate.V10.WA/";
 
         /// <summary>
         /// Lives on the controller instance, so it only tells apart Tids made by the same
