@@ -28,11 +28,13 @@ namespace selletia.ESign.Application
             // documents can be posted for signing.
             config.MaxReceivedMessageSize = 52428800;
             // Mono's self-host keeps a pool thread waiting for each of the MaxConcurrentRequests
-            // receives, so the pool gets threads beyond those for the controllers' calls to the gateway.
+            // receives, so the pool gets as many threads again, at once, for the requests themselves
+            // and the controllers' calls to the gateway.
             int workerThreads, completionPortThreads;
             ThreadPool.GetMaxThreads(out workerThreads, out completionPortThreads);
-            ThreadPool.SetMaxThreads(Math.Max(workerThreads, 2 * config.MaxConcurrentRequests), completionPortThreads);
-            ThreadPool.SetMinThreads(config.MaxConcurrentRequests + Environment.ProcessorCount, completionPortThreads);
+            workerThreads = Math.Max(workerThreads, 2 * config.MaxConcurrentRequests);
+            ThreadPool.SetMaxThreads(workerThreads, completionPortThreads);
+            ThreadPool.SetMinThreads(workerThreads, completionPortThreads);
             using (HttpSelfHostServer server = new HttpSelfHostServer(config))
             {
                 // The local service is opened before the internet check and stays open until the

@@ -191,11 +191,11 @@ namespace selletia.Common.Utils
 
         /// <summary>
         /// Rejects names that resolve outside the folder, such as "..\x.dll". The trailing
-        /// backslash stops "ToolUpdateIdocX" from passing as a prefix match.
+        /// separator stops "ToolUpdateIdocX" from passing as a prefix match.
         /// </summary>
         private static string GetPathInFolder(string folder, string fileName)
         {
-            string basePath = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+            string basePath = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(basePath + fileName);
             if (!fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("File name is outside the update folder: " + fileName);
