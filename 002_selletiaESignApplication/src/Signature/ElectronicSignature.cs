@@ -738,6 +738,7 @@ namespace selletia.ESign.Application.Signature {
                 Xml_Signer.Signature signature = signedXml.Signature;
 
                 Xml_Signer.Reference reference = new Xml_Signer.Reference();
+                reference.Uri = "";
                 Xml_Signer.XmlDsigEnvelopedSignatureTransform env = new Xml_Signer.XmlDsigEnvelopedSignatureTransform(true);
                 reference.AddTransform(env);
                 Xml_Signer.XmlDsigC14NTransform _XmlDsigC14NTransform = new Xml_Signer.XmlDsigC14NTransform();
