@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Web.Http.SelfHost;
 using System.Web.Http;
 using System.Net.Http;
-using System.Threading;
 using selletia.Common.Utils;
 
 namespace selletia.ESign.Application
@@ -28,13 +27,9 @@ namespace selletia.ESign.Application
             // documents can be posted for signing.
             config.MaxReceivedMessageSize = 52428800;
             // Mono's self-host keeps a pool thread waiting for each of the MaxConcurrentRequests
-            // receives, so the pool gets as many threads again, at once, for the requests themselves
-            // and the controllers' calls to the gateway.
-            int workerThreads, completionPortThreads;
-            ThreadPool.GetMaxThreads(out workerThreads, out completionPortThreads);
-            workerThreads = Math.Max(workerThreads, 2 * config.MaxConcurrentRequests);
-            ThreadPool.SetMaxThreads(workerThreads, completionPortThreads);
-            ThreadPool.SetMinThreads(workerThreads, completionPortThreads);
+            // receives (100 per processor by default, as many as Mono's pool holds), so fewer leave
+            // threads for the requests themselves and the controllers' calls to the gateway.
+            config.MaxConcurrentRequests = 4 * Environment.ProcessorCount;
             using (HttpSelfHostServer server = new HttpSelfHostServer(config))
             {
                 // The local service is opened before the internet check and stays open until the

@@ -3,8 +3,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Text;
-using System.Web;
 
 namespace selletia.Utils
 {
@@ -74,12 +74,12 @@ namespace selletia.Utils
 
         public static string XML_HttpUtility_HtmlEncode(string text)
         {
-            return HttpUtility.HtmlEncode(text);
+            return WebUtility.HtmlEncode(text);
         }
 
         public static string XML_HttpUtility_HtmlDecode(string text)
         {
-            return HttpUtility.HtmlDecode(text);
+            return WebUtility.HtmlDecode(text);
         }
 
         public static string ConvertFileToBase64String(string filePath)
