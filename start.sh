@@ -28,6 +28,8 @@ host=$!
 trap 'kill $gateway $host 2>/dev/null' EXIT
 
 export MONO_IOMAP=all
+# Mono's X input method support crashes now and then under Xvfb.
+export MONO_WINFORMS_XIM_STYLE=disabled
 if [ -n "${DISPLAY:-}" ]; then
   mono "$out/selletia.ESign.Application.exe"
 else

@@ -1,7 +1,15 @@
 using System;
+using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Serialization.Formatters;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -11,28 +19,39 @@ using Xunit;
 namespace selletia.Tests
 {
     /// <summary>
-    /// The agent's exe as its user starts it: Program.Main in an AppDomain of its own (so that it is
-    /// the entry assembly and reads configFile as its config) on an STA thread.
+    /// The agent's exe as its user starts it, in a process of its own: AgentHost runs Program.Main
+    /// there in an AppDomain (so that the exe is the entry assembly and reads configFile as its
+    /// config) and publishes its windows as Forms. Ending the process closes the service (Mono's
+    /// AppDomain.Unload, the other way to end it, now and then aborts the whole test run).
     /// </summary>
     public sealed class AgentRun : IDisposable
     {
         public const string ServiceUrl = "http://localhost:12888/api/Signature/";
-        private readonly AppDomain domain;
-        private readonly Thread thread;
+        private readonly Process process;
         public readonly AgentForms Forms;
+
+        static AgentRun()
+        {
+            ChannelServices.RegisterChannel(new TcpClientChannel(), false);
+        }
 
         public AgentRun(string configFile)
         {
             Stubs.Start();
-            domain = AppDomain.CreateDomain("agent", null, new AppDomainSetup { ApplicationBase = Stubs.Bin, ConfigurationFile = configFile });
-            Forms = (AgentForms)domain.CreateInstanceAndUnwrap(typeof(AgentForms).Assembly.FullName, typeof(AgentForms).FullName);
-            thread = new Thread(() =>
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + typeof(AgentHost).Assembly.Location + "\" \"" + configFile + "\" " + port) { UseShellExecute = false };
+            // Mono's X input method support crashes now and then under Xvfb.
+            start.EnvironmentVariables["MONO_WINFORMS_XIM_STYLE"] = "disabled";
+            process = Process.Start(start);
+            Forms = (AgentForms)Activator.GetObject(typeof(AgentForms), "tcp://127.0.0.1:" + port + "/forms");
+            Stubs.WaitUntil(() =>
             {
-                try { domain.ExecuteAssembly(Path.Combine(Stubs.Bin, "selletia.ESign.Application.exe")); }
-                catch (Exception ex) { Console.Error.WriteLine("AGENT FAILED: " + ex); }
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
+                try { return Forms.CountOpen("") == 0; }
+                catch (Exception) { return false; }
+            });
         }
 
         /// <summary>
@@ -48,17 +67,48 @@ namespace selletia.Tests
 
         public bool WaitForExit(int seconds)
         {
-            return thread.Join(seconds * 1000);
+            try
+            {
+                Stubs.WaitUntil(() => Forms.Ended, seconds);
+                return true;
+            }
+            catch (TimeoutException)
+            {
+                return false;
+            }
         }
 
         public void Dispose()
         {
-            if (thread.IsAlive)
+            if (!Forms.Ended)
             {
                 Forms.CloseAll();
                 WaitForExit(30);
             }
-            AppDomain.Unload(domain);
+            process.Kill();
+            process.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// The process that AgentRun starts: mono selletia.Tests.exe CONFIG_FILE PORT.
+    /// </summary>
+    public static class AgentHost
+    {
+        public static void Main(string[] args)
+        {
+            AppDomain domain = AppDomain.CreateDomain("agent", null, new AppDomainSetup { ApplicationBase = Stubs.Bin, ConfigurationFile = args[0] });
+            AgentForms forms = (AgentForms)domain.CreateInstanceAndUnwrap(typeof(AgentForms).Assembly.FullName, typeof(AgentForms).FullName);
+            Thread thread = new Thread(() =>
+            {
+                try { domain.ExecuteAssembly(Path.Combine(Stubs.Bin, "selletia.ESign.Application.exe")); }
+                catch (Exception ex) { Console.Error.WriteLine("AGENT FAILED: " + ex); }
+                forms.Ended = true;
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            forms.Publish(int.Parse(args[1]));
+            Thread.Sleep(Timeout.Infinite);
         }
     }
 
@@ -68,9 +118,21 @@ namespace selletia.Tests
     /// </summary>
     public class AgentForms : MarshalByRefObject
     {
+        public bool Ended { get; set; }
+
         public override object InitializeLifetimeService()
         {
             return null;
+        }
+
+        /// <summary>
+        /// Makes this object reachable from the tests' process at tcp://127.0.0.1:port/forms.
+        /// </summary>
+        public void Publish(int port)
+        {
+            Hashtable properties = new Hashtable { { "port", port }, { "bindTo", "127.0.0.1" } };
+            ChannelServices.RegisterChannel(new TcpServerChannel(properties, new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full }), false);
+            RemotingServices.Marshal(this, "forms");
         }
 
         /// <summary>
