@@ -73,13 +73,12 @@ namespace selletia.Utils
     public class ClientException : Exception
     {
         public c_K_DT_Sys c_K_DT_Sys { get; private set; }
-        public Exception Exception { get; private set; }
+        public Exception Exception { get { return InnerException; } }
 
         public ClientException(c_K_DT_Sys c_K_DT_Sys, Exception exception)
             : base(exception != null ? exception.Message : "SignGate error", exception)
         {
             this.c_K_DT_Sys = c_K_DT_Sys;
-            this.Exception = exception;
         }
     }
 }
