@@ -96,6 +96,7 @@ namespace selletia.Common.Utils
             // The stored folder path is joined directly to the exe name, so it must end with a
             // backslash.
             string filePathVer = key.GetValue("selletia.ESign").ToString() + VersionUtils.ToolName+".exe";
+            key.Close();
 
             myFileVersionInfo = FileVersionInfo.GetVersionInfo(filePathVer);
             int flag = VersionCompare(reuslt.Version, myFileVersionInfo.FileVersion);
@@ -262,6 +263,7 @@ namespace selletia.Common.Utils
                 byte[] buffer = new byte[32];
                 int timeout = 1000; PingOptions pingOptions = new PingOptions();
                 PingReply reply = myPing.Send(host, timeout, buffer, pingOptions);
+                myPing.Dispose();
                 if (reply.Status == IPStatus.Success)
                 {
                     return true;
