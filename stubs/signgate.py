@@ -5,7 +5,8 @@ Not the real gateway: a small server on 127.0.0.1 that answers what selletia.Uti
 posts (JSON to /api/<controller>/<action>), computed from the request and a data file:
   SignGate/WA_SQ_Sys_User_Login  checks the account and answers, in the first info entry's Remark,
                                  "address|GwUserCode|GwPassword|WAUserCode|WAUserPassword" for the
-                                 request's NetworkID, its own address first.
+                                 request's NetworkID, its own address first, then those of the
+                                 network's values that the data file holds (none for NET03).
   Common/WA_Common_GetDTime      the current UTC time, "yyyy-MM-dd HH:mm:ss", in the Remark.
   MstOrgCKS/WA_Mst_OrgCKS_Get    the Mst_OrgCKS rows that match Ft_WhereClause, paged by
   MstNNT/WA_Mst_NNT_Get          Ft_RecordStart and Ft_RecordCount; likewise the Mst_NNT rows.
@@ -89,12 +90,12 @@ class Gateway(BaseHTTPRequestHandler):
         if network is None:
             raise GatewayError("ErrSys_NetworkNotFound", "NetworkID = " + str(request.get("NetworkID")))
         address = "http://127.0.0.1:%d/" % self.server.server_address[1]
-        return "|".join([address, network["GwUserCode"], network["GwPassword"], network["WAUserCode"], network["WAUserPassword"]])
+        return "|".join([address] + [network[name] for name in ("GwUserCode", "GwPassword", "WAUserCode", "WAUserPassword") if name in network])
 
     def check_network_account(self, request):
         """The calls after the login carry a network's gateway account."""
         for network in self.data["networks"].values():
-            if request.get("GwUserCode") == network["GwUserCode"] and request.get("GwPassword") == network["GwPassword"]:
+            if "GwUserCode" in network and request.get("GwUserCode") == network["GwUserCode"] and request.get("GwPassword") == network["GwPassword"]:
                 return
         raise GatewayError("ErrSys_UserLoginFail", "GwUserCode = " + str(request.get("GwUserCode")))
 

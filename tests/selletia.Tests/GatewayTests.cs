@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using selletia.Common.Models;
+using selletia.ESign.Application.Controllers;
 using selletia.ESign.Application.Models;
 using selletia.ESign.Application.Services;
 using selletia.Utils;
@@ -50,6 +51,17 @@ namespace selletia.Tests
         public void LoginAnswersTheNetworksConnectionFirstTheGatewaysAddress()
         {
             Assert.Equal(new[] { Gateway, "NET02.GW", "net02-gw-pass", "NET02.WA", "net02-wa-pass" }, Connection());
+        }
+
+        [Fact]
+        public void AConnectionOfTheAddressAloneLeavesTheAccountEmpty()
+        {
+            SignGate connection = new ApiControllerBase().SignGate(new SignGate { NetworkID = "NET03", SolutionCode = "HDDT" });
+
+            Assert.Equal(Gateway, connection.AddressAPIs);
+            Assert.Equal("", connection.GwUserCode);
+            Assert.Equal("", connection.WAUserPassword);
+            Assert.Equal("NET03", connection.NetworkID);
         }
 
         [Fact]

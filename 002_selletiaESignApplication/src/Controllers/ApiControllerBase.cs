@@ -19,8 +19,11 @@ namespace selletia.ESign.Application.Controllers
     [CustomErrorHandler]
     public class ApiControllerBase : ApiController
     {
-        public const string WAUserCode = "MSTSV.SYSADMIN";
-        public const string WAUserPassword = "1";
+        /// <summary>
+        /// The agent's web-access account at the gateway, from the exe's config (appSettings).
+        /// </summary>
+        private static readonly string WAUserCode = ConfigurationManager.AppSettings["WAUserCode"];
+        private static readonly string WAUserPassword = ConfigurationManager.AppSettings["WAUserPassword"];
 
         /// <summary>
         /// Builds "yyyyMMdd.HHmmss.ffffff" in local time plus ".n", where n is this instance's
@@ -127,6 +130,8 @@ namespace selletia.ESign.Application.Controllers
                             string[] aryConn = CUtils.StrSplit(sConnString, new string[] { "|" });
                             if (aryConn != null && aryConn.Length > 0)
                             {
+                                // Parts that the Remark leaves out stay empty.
+                                Array.Resize(ref aryConn, Math.Max(aryConn.Length, 5));
                                 objSignGate.AddressAPIs = CUtils.StrValue(aryConn[0]);
 
                                 objSignGate.GwUserCode = CUtils.StrValue(aryConn[1]);
