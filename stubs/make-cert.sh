@@ -19,7 +19,7 @@ cd "$work"
 openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 \
   -subj "/C=VN/O=Selletia Test CA Org/CN=Selletia Test CA" 2>/dev/null
 openssl req -newkey rsa:2048 -nodes -keyout user.key -out user.csr \
-  -subj "/UID=MST:$mst/L=Ha Noi/CN=Cong ty Thu nghiem $mst/C=VN" 2>/dev/null
+  -subj "/C=VN/L=Ha Noi/UID=MST:$mst/CN=Cong ty Thu nghiem $mst" 2>/dev/null
 openssl x509 -req -in user.csr -CA ca.crt -CAkey ca.key -set_serial "0x$serial" -days 365 -out user.crt 2>/dev/null
 # Mono reads only the older PKCS#12 algorithms.
 openssl pkcs12 -export -inkey user.key -in user.crt -out user.pfx -passout pass:test \

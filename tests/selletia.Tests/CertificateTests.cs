@@ -39,6 +39,7 @@ namespace selletia.Tests
             Assert.True((bool)answer["Success"], answer.ToString());
             Assert.Equal(Stubs.Serial, (string)answer["Data"]["SerialNumber"]);
             Assert.Equal("VN", (string)answer["Data"]["Subject"]["C"]);
+            Assert.Equal(Stubs.CertName, (string)answer["Data"]["Subject"]["CN"]);
         }
 
         [Fact]

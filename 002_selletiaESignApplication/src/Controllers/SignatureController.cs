@@ -78,9 +78,9 @@ namespace selletia.ESign.Application.Controllers
                                         string[] lst_Issuer = CUtils.StrSplit(strIssuer, ",");
                                         if (lst_Issuer.Length > 0)
                                         {
-                                            issuer.CN = CUtils.StrValue(CUtils.StrSplit(lst_Issuer[0].ToString().Trim(), "=")[1]);
-                                            issuer.O = CUtils.StrValue(CUtils.StrSplit(lst_Issuer[1].ToString().Trim(), "=")[1]);
-                                            issuer.C = CUtils.StrValue(CUtils.StrSplit(lst_Issuer[2].ToString().Trim(), "=")[1]);
+                                            issuer.CN = CUtils.DNValue(lst_Issuer, "CN");
+                                            issuer.O = CUtils.DNValue(lst_Issuer, "O");
+                                            issuer.C = CUtils.DNValue(lst_Issuer, "C");
                                         }
                                     }
                                     if (!CUtils.IsNullOrEmpty(strSubject))
@@ -291,9 +291,9 @@ namespace selletia.ESign.Application.Controllers
                                     string[] lst_Issuer = CUtils.StrSplit(strIssuer, ",");
                                     if (lst_Issuer.Length > 0)
                                     {
-                                        issuer.CN = CUtils.StrSplit(lst_Issuer[0].ToString().Trim(), "=")[1].ToString().Trim();
-                                        issuer.O = CUtils.StrSplit(lst_Issuer[1].ToString().Trim(), "=")[1].ToString().Trim();
-                                        issuer.C = CUtils.StrSplit(lst_Issuer[2].ToString().Trim(), "=")[1].ToString().Trim();
+                                        issuer.CN = CUtils.DNValue(lst_Issuer, "CN");
+                                        issuer.O = CUtils.DNValue(lst_Issuer, "O");
+                                        issuer.C = CUtils.DNValue(lst_Issuer, "C");
                                     }
                                 }
                                 if (!CUtils.IsNullOrEmpty(strSubject))
@@ -301,8 +301,8 @@ namespace selletia.ESign.Application.Controllers
                                     string[] lst_Subccr = CUtils.StrSplit(strSubject, ",");
                                     if (lst_Subccr.Length > 0)
                                     {
-                                        subject.C = CUtils.StrSplit(lst_Subccr[0].ToString().Trim(), "=")[1].ToString().Trim();
-                                        subject.CN = CUtils.StrSplit(lst_Subccr[1].ToString().Trim(), "=")[1].ToString().Trim();
+                                        subject.C = CUtils.DNValue(lst_Subccr, "C");
+                                        subject.CN = CUtils.DNValue(lst_Subccr, "CN");
                                     }
                                 }
                                 String timeZone = "";
@@ -432,9 +432,9 @@ namespace selletia.ESign.Application.Controllers
                                 string[] lst_Issuer = CUtils.StrSplit(strIssuer, ",");
                                 if (lst_Issuer.Length > 0)
                                 {
-                                    issuer.CN = CUtils.StrSplit(lst_Issuer[0].ToString().Trim(), "=")[1].ToString().Trim();
-                                    issuer.O = CUtils.StrSplit(lst_Issuer[1].ToString().Trim(), "=")[1].ToString().Trim();
-                                    issuer.C = CUtils.StrSplit(lst_Issuer[2].ToString().Trim(), "=")[1].ToString().Trim();
+                                    issuer.CN = CUtils.DNValue(lst_Issuer, "CN");
+                                    issuer.O = CUtils.DNValue(lst_Issuer, "O");
+                                    issuer.C = CUtils.DNValue(lst_Issuer, "C");
                                 }
                             }
                             if (!CUtils.IsNullOrEmpty(strSubject))
@@ -442,8 +442,8 @@ namespace selletia.ESign.Application.Controllers
                                 string[] lst_Subccr = CUtils.StrSplit(strSubject, ",");
                                 if (lst_Subccr.Length > 0)
                                 {
-                                    subject.C = CUtils.StrSplit(lst_Subccr[0].ToString().Trim(), "=")[1].ToString().Trim();
-                                    subject.CN = CUtils.StrSplit(lst_Subccr[1].ToString().Trim(), "=")[1].ToString().Trim();
+                                    subject.C = CUtils.DNValue(lst_Subccr, "C");
+                                    subject.CN = CUtils.DNValue(lst_Subccr, "CN");
                                     for (int i = 0; i < lst_Subccr.Length; i++)
                                     {
                                         String item = CUtils.StrValue(lst_Subccr[i]);

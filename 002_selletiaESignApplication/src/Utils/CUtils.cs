@@ -43,6 +43,23 @@ namespace selletia.Utils
         }
 
         /// <summary>
+        /// The value of the attribute name (such as "CN") among the "name=value" parts of a
+        /// distinguished name, or "" when no part has that name.
+        /// </summary>
+        public static string DNValue(string[] parts, string name)
+        {
+            foreach (string part in parts)
+            {
+                string[] pair = StrSplit(part, "=");
+                if (pair.Length > 1 && pair[0].Trim() == name)
+                {
+                    return pair[1].Trim();
+                }
+            }
+            return "";
+        }
+
+        /// <summary>
         /// Reads a UTC time such as the gateway's "yyyy-MM-dd HH:mm:ss" and adds offsetHours. An
         /// empty text takes the current UTC time.
         /// </summary>
