@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Packaging;
+using System.Linq;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Newtonsoft.Json;
@@ -52,7 +53,7 @@ namespace selletia.Tests
             }
         }
 
-        private static object Rectangle(int page)
+        private static object Rectangle(int page, string signType = "DIGITAL")
         {
             string image;
             using (Bitmap bitmap = new Bitmap(60, 30))
@@ -66,7 +67,7 @@ namespace selletia.Tests
             return new
             {
                 DigitalSignaturePage = page, XLocation = 300, YLocation = 600, Width = 220, Height = 90, PageWidth = 595, PageHeight = 842,
-                SignType = "DIGITAL", ImageBase64BG = image,
+                SignType = signType, ImageBase64BG = image,
                 FullName = new { FlagShow = "1", Value = "Nguyễn Văn A" }, Position = new { FlagShow = "1", Value = "Giám đốc" },
                 Email = new { FlagShow = "0", Value = "a@example.vn" },
             };
@@ -99,6 +100,45 @@ namespace selletia.Tests
             {
                 Assert.Contains("UID=MST:" + Stubs.Mst, (string)rectangle["TokenInfo"]);
             }
+        }
+
+        [Fact]
+        public void RectanglesThatAreNoSignatureSignNothing()
+        {
+            Dictionary<string, object> request = Request("3", "picture.pdf", TwoPagePdf());
+            request["SignatureRectangle"] = JsonConvert.SerializeObject(new[] { Rectangle(0), Rectangle(1, "IMAGE") });
+            JObject answer = Stubs.Post(AgentRun.ServiceUrl + "SignData", request);
+            request["SignatureRectangle"] = JsonConvert.SerializeObject(new[] { Rectangle(0, "IMAGE") });
+            JObject imageOnly = Stubs.Post(AgentRun.ServiceUrl + "SignData", request);
+
+            AcroFields fields = SignedPdf(answer).AcroFields;
+            string name = fields.GetSignatureNames().Single();
+            Assert.True(fields.VerifySignature(name).Verify());
+            Assert.True(fields.SignatureCoversWholeDocument(name));
+            Assert.False((bool)imageOnly["Success"]);
+        }
+
+        [Fact]
+        public void TheBoxKeepsItsPlaceOnAPageOfAnotherSize()
+        {
+            byte[] letter;
+            using (MemoryStream stream = new MemoryStream())
+            {
+                Document document = new Document(new iTextSharp.text.Rectangle(612, 792));
+                PdfWriter.GetInstance(document, stream);
+                document.Open();
+                document.Add(new Paragraph("Letter"));
+                document.Close();
+                letter = stream.ToArray();
+            }
+            Dictionary<string, object> request = Request("3", "letter.pdf", letter);
+            request["SignatureRectangle"] = JsonConvert.SerializeObject(new[] { Rectangle(0) });
+
+            AcroFields fields = SignedPdf(Stubs.Post(AgentRun.ServiceUrl + "SignData", request)).AcroFields;
+
+            // 600 + 90 from the top of an 842 high page is 152 from its bottom: 143 of 792.
+            float[] position = fields.GetFieldPositions(fields.GetSignatureNames()[0]);
+            Assert.InRange(position[2], 142.5f, 143.5f);
         }
 
         [Fact]

@@ -574,6 +574,7 @@ namespace selletia.ESign.Application.Signature {
                                             int numberOfPages = readerPdf.NumberOfPages;
                                             int curentPage = ect.DigitalSignaturePage + 1;
                                             iTextSharp.text.Rectangle rectangle = readerPdf.GetPageSize(curentPage);
+                                            readerPdf.Close();
                                             //2.1.
                                             if (ect.PageWidth == 0) {
                                                 ect.PageWidth = 595;
@@ -594,6 +595,7 @@ namespace selletia.ESign.Application.Signature {
                                                 using (System.Drawing.Image imgTemp = CUtils.ScaleImage(currentImage, (int)width, (int)height)) {
                                                     gfx.DrawImage(imgTemp, new System.Drawing.Rectangle(0, 0, Convert.ToInt32(width), Convert.ToInt32(height)));
                                                 }
+                                                currentImage.Dispose();
                                             }
                                             //phần ký image
                                             var tempRectangle = new SignatureRectangle() {
@@ -620,7 +622,7 @@ namespace selletia.ESign.Application.Signature {
                                                 Email = ect.Email,
                                                 TimeOfSigning = ect.TimeOfSigning
                                             };
-                                            int convertY = Convert.ToInt32(rectangle.Height - ect.YLocation - ect.Height);
+                                            int convertY = Convert.ToInt32(ect.PageHeight - ect.YLocation - ect.Height);
                                             tempRectangle.DigitalSignaturePage = curentPage;
                                             tempRectangle.XLocation = ect.XLocation * rectangle.Width / ect.PageWidth;
                                             tempRectangle.YLocation = convertY * rectangle.Height / ect.PageHeight;
@@ -629,6 +631,7 @@ namespace selletia.ESign.Application.Signature {
                                             tempRectangle.HeightActual = height;
                                             tempRectangle.Height = height + convertY * rectangle.Height / ect.PageHeight;
                                             tempRectangle.ImageBase64BG = CUtils.ImageToBase64(img, System.Drawing.Imaging.ImageFormat.Png);
+                                            img.Dispose();
                                             tempRectangle.FileName = signData.FileName;
                                             //2.Ký.
                                             documentSigner.Sign(_FilePathInput, _FilePathOutput, cert, ref tempRectangle);
@@ -644,7 +647,7 @@ namespace selletia.ESign.Application.Signature {
                                             if (!Directory.Exists(tempPathFileCA)) {
                                                 Directory.CreateDirectory(tempPathFileCA);
                                             }
-                                            if (current_position != (listSignatureRectangle.Count - 1)) {
+                                            if (listSignatureRectangle.Skip(current_position + 1).Any(r => CUtils.StrValue(r.SignType).ToUpper().Equals("DIGITAL") || CUtils.StrValue(r.SignType).ToUpper().Equals("SHORT"))) {
                                                 _FilePathOutput = tempPathFileCA + CUtils.StrValue(current_position + 1) + Path.GetFileName(CUtils.StrValue(signData.FileName));
                                             }
 
@@ -682,6 +685,7 @@ namespace selletia.ESign.Application.Signature {
                     return jsonResult;
                 }
             } catch (Exception ex) {
+                jsonResult.Success = false;
                 int position = 0;
                 string exceptionMessage = ex.Message + "\r\n" + ex.StackTrace;
                 if (!CUtils.IsNullOrEmpty(exceptionMessage)) {
@@ -830,16 +834,16 @@ namespace selletia.ESign.Application.Signature {
 
                 Xml_Signer.Reference reference = new Xml_Signer.Reference();
 
-                if (XmlID_ND.Attributes.Count == 0) {
+                if (XmlID_ND.Attributes["id"] == null) {
                     XmlNode NewAtrributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, "id", "");
                     NewAtrributeNode.Value = "ID1";
                     XmlID_ND.Attributes.SetNamedItem(NewAtrributeNode);
                 } else {
-                    if (XmlID_ND.Attributes[0].Value != "ID1")
-                        XmlID_ND.Attributes[0].Value = "ID1";
+                    if (XmlID_ND.Attributes["id"].Value != "ID1")
+                        XmlID_ND.Attributes["id"].Value = "ID1";
                 }
 
-                reference.Uri = "#" + XmlID_ND.Attributes[0].Value;
+                reference.Uri = "#" + XmlID_ND.Attributes["id"].Value;
                 Xml_Signer.XmlDsigEnvelopedSignatureTransform env = new Xml_Signer.XmlDsigEnvelopedSignatureTransform(true);
                 reference.AddTransform(env);
                 Xml_Signer.XmlDsigC14NTransform _XmlDsigC14NTransform = new Xml_Signer.XmlDsigC14NTransform();
@@ -940,17 +944,17 @@ namespace selletia.ESign.Application.Signature {
                 signedXml.SigningKey = key;
                 Xml_Signer.Signature signature = signedXml.Signature;
                 Xml_Signer.Reference reference = new Xml_Signer.Reference();
-                if (node.Attributes.Count == 0) {
+                if (node.Attributes["id"] == null) {
                     XmlNode NewAtrributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, "id", "");
                     NewAtrributeNode.Value = "ID1";
                     node.Attributes.SetNamedItem(NewAtrributeNode);
                 } else {
-                    if (node.Attributes[0].Value != "ID1")
-                        node.Attributes[0].Value = "ID1";
+                    if (node.Attributes["id"].Value != "ID1")
+                        node.Attributes["id"].Value = "ID1";
 
                 }
 
-                reference.Uri = "#" + node.Attributes[0].Value;
+                reference.Uri = "#" + node.Attributes["id"].Value;
                 Xml_Signer.XmlDsigEnvelopedSignatureTransform env = new Xml_Signer.XmlDsigEnvelopedSignatureTransform(true);
                 reference.AddTransform(env);
                 Xml_Signer.XmlDsigC14NTransform _XmlDsigC14NTransform = new Xml_Signer.XmlDsigC14NTransform();
@@ -1118,13 +1122,13 @@ namespace selletia.ESign.Application.Signature {
                 Xml_Signer.Signature signature = signedXml.Signature;
                 signature.Id = signatureId;
                 Xml_Signer.Reference reference = new Xml_Signer.Reference();
-                if (xmlNode_DLTKhai.Attributes.Count == 0) {
+                if (xmlNode_DLTKhai.Attributes["Id"] == null) {
                     XmlNode NewAtrributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, "Id", "");
                     NewAtrributeNode.Value = "ID-" + Guid.NewGuid().ToString();
                     xmlNode_DLTKhai.Attributes.SetNamedItem(NewAtrributeNode);
                 }
 
-                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes[0].Value);//Hệ thống ký vào vị trí này.
+                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes["Id"].Value);//Hệ thống ký vào vị trí này.
 
                 Xml_Signer.XmlDsigEnvelopedSignatureTransform env = new Xml_Signer.XmlDsigEnvelopedSignatureTransform(true);
                 reference.AddTransform(env);
@@ -1252,13 +1256,13 @@ namespace selletia.ESign.Application.Signature {
                 Xml_Signer.Signature signature = signedXml.Signature;
                 signature.Id = signatureId;
                 Xml_Signer.Reference reference = new Xml_Signer.Reference();
-                if (xmlNode_DLTKhai.Attributes.Count == 0) {
+                if (xmlNode_DLTKhai.Attributes["Id"] == null) {
                     XmlNode NewAtrributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, "Id", "");
                     NewAtrributeNode.Value = "ID-" + Guid.NewGuid().ToString();
                     xmlNode_DLTKhai.Attributes.SetNamedItem(NewAtrributeNode);
                 }
 
-                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes[0].Value);//Hệ thống ký vào vị trí này.
+                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes["Id"].Value);//Hệ thống ký vào vị trí này.
 
                 Xml_Signer.XmlDsigEnvelopedSignatureTransform env = new Xml_Signer.XmlDsigEnvelopedSignatureTransform(true);
                 reference.AddTransform(env);
@@ -1369,13 +1373,13 @@ namespace selletia.ESign.Application.Signature {
                 string signatureId = "proid";
                 signature.Id = signatureId;
                 Xml_Signer.Reference reference = new Xml_Signer.Reference();
-                if (xmlNode_DLTKhai.Attributes.Count == 0) {
+                if (xmlNode_DLTKhai.Attributes["Id"] == null) {
                     XmlNode NewAtrributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, "Id", "");
                     NewAtrributeNode.Value = "ID-" + Guid.NewGuid().ToString();
                     xmlNode_DLTKhai.Attributes.SetNamedItem(NewAtrributeNode);
                 }
 
-                reference.Uri = "#" + xmlNode_DLTKhai.Attributes[0].Value;//Hệ thống ký vào vị trí này.
+                reference.Uri = "#" + xmlNode_DLTKhai.Attributes["Id"].Value;//Hệ thống ký vào vị trí này.
                 Xml_Signer.XmlDsigEnvelopedSignatureTransform env = new Xml_Signer.XmlDsigEnvelopedSignatureTransform(true);
                 reference.AddTransform(env);
                 Xml_Signer.XmlDsigC14NTransform _XmlDsigC14NTransform = new Xml_Signer.XmlDsigC14NTransform();
@@ -1507,13 +1511,13 @@ namespace selletia.ESign.Application.Signature {
                 Xml_Signer.Signature signature = signedXml.Signature;
                 signature.Id = signatureId;
                 Xml_Signer.Reference reference = new Xml_Signer.Reference();
-                if (xmlNode_DLTKhai.Attributes.Count == 0) {
+                if (xmlNode_DLTKhai.Attributes["Id"] == null) {
                     XmlNode NewAtrributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, "Id", "");
                     NewAtrributeNode.Value = "ID-" + Guid.NewGuid().ToString();
                     xmlNode_DLTKhai.Attributes.SetNamedItem(NewAtrributeNode);
                 }
 
-                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes[0].Value);//Hệ thống ký vào vị trí này.
+                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes["Id"].Value);//Hệ thống ký vào vị trí này.
 
                 Xml_Signer.XmlDsigEnvelopedSignatureTransform env = new Xml_Signer.XmlDsigEnvelopedSignatureTransform(true);
                 reference.AddTransform(env);
@@ -1641,13 +1645,13 @@ namespace selletia.ESign.Application.Signature {
                 Xml_Signer.Signature signature = signedXml.Signature;
                 signature.Id = signatureId;
                 Xml_Signer.Reference reference = new Xml_Signer.Reference();
-                if (xmlNode_DLTKhai.Attributes.Count == 0) {
+                if (xmlNode_DLTKhai.Attributes["Id"] == null) {
                     XmlNode NewAtrributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, "Id", "");
                     NewAtrributeNode.Value = "ID-" + Guid.NewGuid().ToString();
                     xmlNode_DLTKhai.Attributes.SetNamedItem(NewAtrributeNode);
                 }
 
-                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes[0].Value);//Hệ thống ký vào vị trí này.
+                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes["Id"].Value);//Hệ thống ký vào vị trí này.
 
                 Xml_Signer.XmlDsigEnvelopedSignatureTransform env = new Xml_Signer.XmlDsigEnvelopedSignatureTransform(true);
                 reference.AddTransform(env);
@@ -1787,13 +1791,13 @@ namespace selletia.ESign.Application.Signature {
                 Xml_Signer.Signature signature = signedXml.Signature;
                 signature.Id = signatureId;
                 Xml_Signer.Reference reference = new Xml_Signer.Reference();
-                if (xmlNode_DLTKhai.Attributes.Count == 0) {
+                if (xmlNode_DLTKhai.Attributes["Id"] == null) {
                     XmlNode NewAtrributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, "Id", "");
                     NewAtrributeNode.Value = "ID-" + Guid.NewGuid().ToString();
                     xmlNode_DLTKhai.Attributes.SetNamedItem(NewAtrributeNode);
                 }
 
-                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes[0].Value);//Hệ thống ký vào vị trí này.
+                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes["Id"].Value);//Hệ thống ký vào vị trí này.
 
                 Xml_Signer.XmlDsigEnvelopedSignatureTransform env = new Xml_Signer.XmlDsigEnvelopedSignatureTransform(true);
                 reference.AddTransform(env);
@@ -1933,13 +1937,13 @@ namespace selletia.ESign.Application.Signature {
                 Xml_Signer.Signature signature = signedXml.Signature;
                 signature.Id = signatureId;
                 Xml_Signer.Reference reference = new Xml_Signer.Reference();
-                if (xmlNode_DLTKhai.Attributes.Count == 0) {
+                if (xmlNode_DLTKhai.Attributes["Id"] == null) {
                     XmlNode NewAtrributeNode = xmlDoc.CreateNode(XmlNodeType.Attribute, "Id", "");
                     NewAtrributeNode.Value = "ID-" + Guid.NewGuid().ToString();
                     xmlNode_DLTKhai.Attributes.SetNamedItem(NewAtrributeNode);
                 }
 
-                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes[0].Value);//Hệ thống ký vào vị trí này.
+                reference.Uri = string.Format("#{0}", xmlNode_DLTKhai.Attributes["Id"].Value);//Hệ thống ký vào vị trí này.
 
                 Xml_Signer.XmlDsigEnvelopedSignatureTransform env = new Xml_Signer.XmlDsigEnvelopedSignatureTransform(true);
                 reference.AddTransform(env);
