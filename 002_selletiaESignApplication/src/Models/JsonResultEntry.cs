@@ -42,7 +42,6 @@ namespace selletia.ESign.Application.Models
                 // Exception is replaced on every call, so calling this twice keeps only the second
                 // report.
                 Exception = new ShowException { ErrorCode = "", ErrorMessage = "", ErrorDetail = "" };
-                // errorCode is never changed below, so Exception.ErrorCode always ends up empty.
                 string errorCode = "";
                 string errorMessage = "";
                 string errorDetail = "";
@@ -70,18 +69,15 @@ namespace selletia.ESign.Application.Models
                         bld.Append("<br/>");
                         if (Lst_c_K_DT_SysInfo != null && Lst_c_K_DT_SysInfo.Count > 0)
                             {
-                                // These are declared outside the loop, so a blank field repeats
-                                // the previous item's value. For example, if item 1 has Remark "a"
-                                // and item 2 has none, item 2 also prints "a".
-                                string Tid = "";
-                                string DigitalSignature = "";
-                                string _ErrorCode = "";
-                                string FlagWarning = "";
-                                string Remark = "";
-                                string FlagCompress = "";
-                                string FlagEncrypt = "";
                                 foreach (c_K_DT_SysInfo item in Lst_c_K_DT_SysInfo)
                                 {
+                                    string Tid = "";
+                                    string DigitalSignature = "";
+                                    string _ErrorCode = "";
+                                    string FlagWarning = "";
+                                    string Remark = "";
+                                    string FlagCompress = "";
+                                    string FlagEncrypt = "";
                                     Tid = CUtils.StrValue(item.Tid);
                                     if (!CUtils.IsNullOrEmpty(item.DigitalSignature))
                                     {
@@ -90,8 +86,9 @@ namespace selletia.ESign.Application.Models
                                     if (!CUtils.IsNullOrEmpty(item.ErrorCode))
                                     {
                                         _ErrorCode = item.ErrorCode.Trim();
-                                        // errorMessage is overwritten per item, so the last info
-                                        // entry with an ErrorCode sets the headline message.
+                                        // errorCode and errorMessage are overwritten per item, so the
+                                        // last info entry with an ErrorCode sets them.
+                                        errorCode = _ErrorCode;
                                         errorMessage = ErrorCode.GetErrorMessage(_ErrorCode);
                                     }
                                     if (!CUtils.IsNullOrEmpty(item.FlagWarning))
@@ -130,12 +127,10 @@ namespace selletia.ESign.Application.Models
                         bld.Append("<br/>");
                         if (Lst_c_K_DT_SysError != null && Lst_c_K_DT_SysError.Count > 0)
                             {
-                                // Same carry-over as for info items: a blank PCode or PVal repeats
-                                // the previous error entry's value.
-                                string PCode = "";
-                                string PVal = "";
                                 foreach (c_K_DT_SysError item in Lst_c_K_DT_SysError)
                                 {
+                                    string PCode = "";
+                                    string PVal = "";
                                     if (!CUtils.IsNullOrEmpty(item.PCode))
                                     {
                                         PCode = item.PCode.Trim();
@@ -157,12 +152,10 @@ namespace selletia.ESign.Application.Models
                         bld.Append("<br/>");
                         if (Lst_c_K_DT_SysWarning != null && Lst_c_K_DT_SysWarning.Count > 0)
                             {
-                                // Same carry-over for warnings: a blank PCode or PVal repeats the
-                                // previous warning entry's value.
-                                string PCode = "";
-                                string PVal = "";
                                 foreach (c_K_DT_SysWarning item in Lst_c_K_DT_SysWarning)
                                 {
+                                    string PCode = "";
+                                    string PVal = "";
                                     if (!CUtils.IsNullOrEmpty(item.PCode))
                                     {
                                         PCode = item.PCode.Trim();
