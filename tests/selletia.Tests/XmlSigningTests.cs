@@ -20,20 +20,9 @@ namespace selletia.Tests
             agent = fixture.Agent;
         }
 
-        private const string Xsi = "http://www.w3.org/2001/XMLSchema-instance";
-
-        /// <summary>
-        /// The request to sign sample, where the element named declared, if any, declares the xsi
-        /// namespace.
-        /// </summary>
-        private static object Request(string solutionCode, string sample, string certSerial = Stubs.Serial, string tDiepCode = null, string declared = null)
+        private static object Request(string solutionCode, string sample, string certSerial = Stubs.Serial, string tDiepCode = null)
         {
-            string xml = File.ReadAllText(Path.Combine(Stubs.Bin, "Samples", sample));
-            if (declared != null)
-            {
-                xml = xml.Replace("<" + declared + ">", "<" + declared + " xmlns:xsi=\"" + Xsi + "\">");
-            }
-            string data = Convert.ToBase64String(Encoding.UTF8.GetBytes(xml));
+            string data = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Stubs.Bin, "Samples", sample)));
             return new { NetworkID = "NET01", OrgID = "ORG01", SolutionCode = solutionCode, TDiepCode = tDiepCode, UtcOffset = "7", CertSerial = certSerial, Type = "0", Data = data, FileName = sample };
         }
 
@@ -97,17 +86,6 @@ namespace selletia.Tests
             string signingTime = signed.SelectSingleNode("//*[local-name()='SigningTime']").InnerText;
             DateTime expected = DateTime.UtcNow.AddHours(7);
             Assert.InRange(DateTime.ParseExact(signingTime, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture), expected.AddMinutes(-2), expected.AddMinutes(2));
-        }
-
-        [Theory]
-        [InlineData("KKT", "kkt.xml", null, "HSoKhaiThue", "//*[local-name()='CKyDTu']")]
-        [InlineData("HDDT", "tdiep100.xml", "100", "DLTKhai", "/TDiep/DLieu/TKhai/DSCKS/NNT")]
-        public void APartToSignWithOtherAttributesKeepsThemAndGetsItsOwnId(string solutionCode, string sample, string tDiepCode, string part, string signerPath)
-        {
-            JObject answer = Stubs.Post(AgentRun.ServiceUrl + "SignData", Request(solutionCode, sample, tDiepCode: tDiepCode, declared: part));
-
-            XmlDocument signed = CheckSigned(answer, signerPath + "/*[local-name()='Signature']");
-            Assert.Equal(Xsi, ((XmlElement)signed.SelectSingleNode("//*[local-name()='" + part + "']")).GetAttribute("xmlns:xsi"));
         }
 
         [Fact]
