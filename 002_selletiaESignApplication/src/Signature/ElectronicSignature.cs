@@ -560,6 +560,8 @@ namespace selletia.ESign.Application.Signature {
                                 if (listSignatureRectangle != null && listSignatureRectangle.Count > 0) {
                                     PdfReader readerPdf = null;
                                     int current_position = 0;
+                                    // After the last rectangle that signs, the output path stays on the file it wrote, which the answer reads.
+                                    int lastSigning = listSignatureRectangle.FindLastIndex(r => CUtils.StrValue(r.SignType).ToUpper().Equals("DIGITAL") || CUtils.StrValue(r.SignType).ToUpper().Equals("SHORT"));
                                     foreach (var ect in listSignatureRectangle) {
                                         var SignType = CUtils.StrValue(ect.SignType).ToUpper();
                                         if (SignType.Equals("DIGITAL") || SignType.Equals("SHORT")) {
@@ -647,7 +649,7 @@ namespace selletia.ESign.Application.Signature {
                                             if (!Directory.Exists(tempPathFileCA)) {
                                                 Directory.CreateDirectory(tempPathFileCA);
                                             }
-                                            if (listSignatureRectangle.Skip(current_position + 1).Any(r => CUtils.StrValue(r.SignType).ToUpper().Equals("DIGITAL") || CUtils.StrValue(r.SignType).ToUpper().Equals("SHORT"))) {
+                                            if (current_position != lastSigning) {
                                                 _FilePathOutput = tempPathFileCA + CUtils.StrValue(current_position + 1) + Path.GetFileName(CUtils.StrValue(signData.FileName));
                                             }
 
