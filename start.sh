@@ -6,9 +6,9 @@ set -euo pipefail
 cd "$(dirname "$0")"
 gateway_port=18080
 host_port=18081
-out=002_selletiaESignApplication/bin/Release/net48
+out=selletia.ESign.Application/bin/Release/net48
 
-dotnet build 002_selletiaESignApplication/selletia.ESign.Application.csproj -c Release -v q -nologo
+dotnet build selletia.ESign.Application/selletia.ESign.Application.csproj -c Release -v q -nologo
 bash stubs/make-cert.sh
 mcs -nologo -out:stubs/host/Setups/ToolUpdate/selletia.ESign.Update.exe stubs/updater.cs
 bash stubs/install.sh "$out"
