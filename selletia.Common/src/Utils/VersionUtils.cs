@@ -41,8 +41,7 @@ namespace selletia.Common.Utils
             // directories.
             CreateTempDirectory();
             DownloadFile(url, localPath);
-            VersionsResult version = AnalyzeFileVer20191228(localPath);
-            return version;
+            return AnalyzeFileVer20191228(localPath);
         }
         /// <summary>
         /// Downloads every file named in the tool list. The list's first line becomes fileTool.
@@ -63,14 +62,14 @@ namespace selletia.Common.Utils
 
             foreach (string file in fileListInfo)
             {
-                string urlDll = HOST_ADDRESS + "ToolUpdate/" + @file.ToString();
-                string localDll = GetPathInFolder(localFolder, @file.ToString());
+                string urlDll = HOST_ADDRESS + "ToolUpdate/" + file;
+                string localDll = GetPathInFolder(localFolder, file);
                 DownloadFile(urlDll, localDll);
             }
 
             // The first entry must be the tool's executable. An empty list throws
             // IndexOutOfRangeException here.
-            fileTool = GetPathInFolder(localFolder, @fileListInfo[0].ToString());
+            fileTool = GetPathInFolder(localFolder, fileListInfo[0]);
 
         }
         /// <summary>
@@ -79,12 +78,10 @@ namespace selletia.Common.Utils
         public static VersionsResult AnalyzeFileVer20191228(string filePath)
         {
             string myJson = string.Empty;
-            string result = string.Empty;
             Serializer serializer = new Serializer();
             myJson = File.ReadAllText(filePath);
             var reuslt = serializer.Deserialize<Versions>(myJson);
 
-            Assembly assembly = Assembly.GetExecutingAssembly();
             string applicationPath = Assembly.GetEntryAssembly().GetName().CodeBase;
 
             Uri pathToExecutable = new Uri(applicationPath);
@@ -228,13 +225,13 @@ namespace selletia.Common.Utils
             {
                 while (i < len1 && v1[i] != '.')
                 {
-                    ver1 = ver1 * 10 + (int)(v1[i] - '0');
+                    ver1 = ver1 * 10 + (v1[i] - '0');
                     i++;
                 }
 
                 while (j < len2 && v2[j] != '.')
                 {
-                    ver2 = ver2 * 10 + (int)(v2[j] - '0');
+                    ver2 = ver2 * 10 + (v2[j] - '0');
                     j++;
                 }
 

@@ -32,9 +32,7 @@ namespace selletia.ESign.Application.Controllers
         public string GetNextTId()
         {
             string tDate = System.DateTime.Now.ToString("yyyyMMdd.HHmmss.ffffff").Trim();
-            string tNextId = string.Format("{0}.{1}", tDate, inext++);
-
-            return tNextId;
+            return string.Format("{0}.{1}", tDate, inext++);
         }
 
         /// <summary>

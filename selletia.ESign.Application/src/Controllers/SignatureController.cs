@@ -550,7 +550,6 @@ namespace selletia.ESign.Application.Controllers
 
         private string strWhereClause_Mst_OrgCKS(Mst_OrgCKSSearch data)
         {
-            string strWhereClause = "";
             System.Text.StringBuilder sqlWhere = new System.Text.StringBuilder();
             string strServicesAlias_Mst_OrgCKS = "Mst_OrgCKS.";
             string strServicesAlias_Mst_NNT = "Mst_NNT.";
@@ -566,8 +565,7 @@ namespace selletia.ESign.Application.Controllers
             {
                 sqlWhere.AddWhereClause(strServicesAlias_Mst_OrgCKS + "CANumber", CUtils.StrValue(data.CANumber), "=");
             }
-            strWhereClause = sqlWhere.ToString();
-            return strWhereClause;
+            return sqlWhere.ToString();
         }
 
         private static string GetPathInFolder(string folder, string fileName)

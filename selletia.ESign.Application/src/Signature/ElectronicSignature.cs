@@ -429,11 +429,9 @@ namespace selletia.ESign.Application.Signature {
                 //2.Xử lý.
                 if (!type.Equals("0")) {
                     //1.Ký file selletia.
-                    RSACryptoServiceProvider RSAalg = null;
-                    RSAalg = (RSACryptoServiceProvider)cert.PrivateKey;
+                    RSACryptoServiceProvider RSAalg = (RSACryptoServiceProvider)cert.PrivateKey;
                     //Check Chữ ký hợp lệ.
                     SHA1Managed sha1 = new SHA1Managed();
-                    UnicodeEncoding encoding = new UnicodeEncoding();
                     byte[] data = Encoding.ASCII.GetBytes("123");
                     byte[] HashData = sha1.ComputeHash(data);
                     byte[] rgbSignature = RSAalg.SignHash(HashData, CryptoConfig.MapNameToOID("SHA1"));
@@ -537,11 +535,9 @@ namespace selletia.ESign.Application.Signature {
                 //2.Xử lý.
                 if (!type.Equals("0")) {
                     //1.Ký file .
-                    RSACryptoServiceProvider RSAalg = null;
-                    RSAalg = (RSACryptoServiceProvider)cert.PrivateKey;
+                    RSACryptoServiceProvider RSAalg = (RSACryptoServiceProvider)cert.PrivateKey;
                     //Check Chữ ký hợp lệ.
                     SHA1Managed sha1 = new SHA1Managed();
-                    UnicodeEncoding encoding = new UnicodeEncoding();
                     byte[] data = Encoding.ASCII.GetBytes("123");
                     byte[] HashData = sha1.ComputeHash(data);
                     byte[] rgbSignature = RSAalg.SignHash(HashData, CryptoConfig.MapNameToOID("SHA1"));
@@ -1025,17 +1021,13 @@ namespace selletia.ESign.Application.Signature {
 
 
         public static string CreateObject(string signatureId, string signingTimeId) {
-            string result = "<Object Id=\"" + signingTimeId + "\">"
+            return "<Object Id=\"" + signingTimeId + "\">"
                             + "<SignatureProperties Id=\"SigProps\" xmlns=\"\">"
                             + "<SignatureProperty Target=\"" + signatureId + "\">"
                             + "<SigningTime xmlns=\"http://example.org/#signatureProperties\">" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "</SigningTime>"
                             + "</SignatureProperty>"
                             + "</SignatureProperties>"
                             + "</Object>";
-
-            return result;
-
-
         }
 
 
@@ -1055,8 +1047,7 @@ namespace selletia.ESign.Application.Signature {
             if (!CUtils.IsNullOrEmpty(objSignData.UtcOffset)) {
                 _time_offset = Convert.ToDouble(CUtils.StrValue(objSignData.UtcOffset));
             }
-            var _use_time = CUtils.ConvertingUTCToLocalTime(_SigningTime, _time_offset);
-            return _use_time;
+            return CUtils.ConvertingUTCToLocalTime(_SigningTime, _time_offset);
         }
 
 
@@ -1338,7 +1329,6 @@ namespace selletia.ESign.Application.Signature {
         }
 
         public static JsonResultEntry<string> Do_SignXML_TVAN_TCT_HDDT_BK(XmlDocument xmlDoc, X509Certificate2 cert) {
-            string SigningTime = "#SigningTime-" + Guid.NewGuid().ToString();
             string StepWork = "";
             JsonResultEntry<string> jsonResult = new JsonResultEntry<string>() {
                 Success = false,
