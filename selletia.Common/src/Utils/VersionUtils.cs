@@ -77,10 +77,10 @@ namespace selletia.Common.Utils
         /// </summary>
         public static VersionsResult AnalyzeFileVer20191228(string filePath)
         {
-            string myJson = string.Empty;
+            string versionInfoXml = string.Empty;
             Serializer serializer = new Serializer();
-            myJson = File.ReadAllText(filePath);
-            var reuslt = serializer.Deserialize<Versions>(myJson);
+            versionInfoXml = File.ReadAllText(filePath);
+            var versions = serializer.Deserialize<Versions>(versionInfoXml);
 
             string applicationPath = Assembly.GetEntryAssembly().GetName().CodeBase;
 
@@ -96,10 +96,10 @@ namespace selletia.Common.Utils
             key.Close();
 
             myFileVersionInfo = FileVersionInfo.GetVersionInfo(filePathVer);
-            int flag = VersionCompare(reuslt.Version, myFileVersionInfo.FileVersion);
+            int flag = VersionCompare(versions.Version, myFileVersionInfo.FileVersion);
             VersionsResult versionsResult = new VersionsResult
             {
-                Versions = reuslt,
+                Versions = versions,
                 FlagVersion = flag.ToString()
             };
             return versionsResult;

@@ -85,12 +85,12 @@ namespace selletia.ESign.Application.Controllers
                                     }
                                     if (!CUtils.IsNullOrEmpty(strSubject))
                                     {
-                                        string[] lst_Subccr = CUtils.StrSplit(strSubject, ",");
-                                        if (lst_Subccr.Length > 0)
+                                        string[] lst_Subject = CUtils.StrSplit(strSubject, ",");
+                                        if (lst_Subject.Length > 0)
                                         {
-                                            for (int i = 0; i < lst_Subccr.Length; i++)
+                                            for (int i = 0; i < lst_Subject.Length; i++)
                                             {
-                                                String item = CUtils.StrValue(lst_Subccr[i]);
+                                                String item = CUtils.StrValue(lst_Subject[i]);
                                                 if (!CUtils.IsNullOrEmpty(item))
                                                 {
                                                     if (item.IndexOf("C=") >= 0)
@@ -127,7 +127,7 @@ namespace selletia.ESign.Application.Controllers
                                                 }
                                                 else
                                                 {
-                                                    String timeZone = "";
+                                                    String utcTime = "";
                                                     RQ_Common request = new RQ_Common
                                                     {
                                                         Tid = GetNextTId(),
@@ -140,7 +140,7 @@ namespace selletia.ESign.Application.Controllers
                                                         c_K_DT_SysInfo info = rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo[0];
                                                         if (!CUtils.IsNullOrEmpty(info.Remark))
                                                         {
-                                                            timeZone = info.Remark.Trim();
+                                                            utcTime = info.Remark.Trim();
                                                         }
                                                     }
                                                     double utcOffset = 7;
@@ -148,7 +148,7 @@ namespace selletia.ESign.Application.Controllers
                                                     {
                                                         utcOffset = Convert.ToDouble(CUtils.StrValue(data.UtcOffset));
                                                     }
-                                                    DateTime currTime = CUtils.ConvertingUTCToLocalTime(timeZone, utcOffset);
+                                                    DateTime currTime = CUtils.ConvertingUTCToLocalTime(utcTime, utcOffset);
                                                     double notBefore_TotalMilliseconds = CUtils.TimeSpan(currTime, notBefore).TotalMilliseconds;
                                                     double notAfter_TotalMilliseconds = CUtils.TimeSpan(currTime, notAfter).TotalMilliseconds;
                                                     if (notBefore_TotalMilliseconds > 0 && notAfter_TotalMilliseconds < 0)
@@ -298,14 +298,14 @@ namespace selletia.ESign.Application.Controllers
                                 }
                                 if (!CUtils.IsNullOrEmpty(strSubject))
                                 {
-                                    string[] lst_Subccr = CUtils.StrSplit(strSubject, ",");
-                                    if (lst_Subccr.Length > 0)
+                                    string[] lst_Subject = CUtils.StrSplit(strSubject, ",");
+                                    if (lst_Subject.Length > 0)
                                     {
-                                        subject.C = CUtils.DNValue(lst_Subccr, "C");
-                                        subject.CN = CUtils.DNValue(lst_Subccr, "CN");
+                                        subject.C = CUtils.DNValue(lst_Subject, "C");
+                                        subject.CN = CUtils.DNValue(lst_Subject, "CN");
                                     }
                                 }
-                                String timeZone = "";
+                                String utcTime = "";
                                 RQ_Common r_common = new RQ_Common
                                 {
                                     Tid = GetNextTId(),
@@ -318,7 +318,7 @@ namespace selletia.ESign.Application.Controllers
                                     c_K_DT_SysInfo info = rs_common.c_K_DT_Sys.Lst_c_K_DT_SysInfo[0];
                                     if (!CUtils.IsNullOrEmpty(info.Remark))
                                     {
-                                        timeZone = info.Remark.Trim();
+                                        utcTime = info.Remark.Trim();
                                     }
                                 }
                                 double utcOffset = 7;
@@ -326,7 +326,7 @@ namespace selletia.ESign.Application.Controllers
                                 {
                                     utcOffset = Convert.ToDouble(CUtils.StrValue(data.UtcOffset));
                                 }
-                                DateTime currTime = CUtils.ConvertingUTCToLocalTime(timeZone, utcOffset);
+                                DateTime currTime = CUtils.ConvertingUTCToLocalTime(utcTime, utcOffset);
                                 double notBefore_TotalMilliseconds = CUtils.TimeSpan(currTime, notBefore).TotalMilliseconds;
                                 double notAfter_TotalMilliseconds = CUtils.TimeSpan(currTime, notAfter).TotalMilliseconds;
                                 
@@ -439,14 +439,14 @@ namespace selletia.ESign.Application.Controllers
                             }
                             if (!CUtils.IsNullOrEmpty(strSubject))
                             {
-                                string[] lst_Subccr = CUtils.StrSplit(strSubject, ",");
-                                if (lst_Subccr.Length > 0)
+                                string[] lst_Subject = CUtils.StrSplit(strSubject, ",");
+                                if (lst_Subject.Length > 0)
                                 {
-                                    subject.C = CUtils.DNValue(lst_Subccr, "C");
-                                    subject.CN = CUtils.DNValue(lst_Subccr, "CN");
-                                    for (int i = 0; i < lst_Subccr.Length; i++)
+                                    subject.C = CUtils.DNValue(lst_Subject, "C");
+                                    subject.CN = CUtils.DNValue(lst_Subject, "CN");
+                                    for (int i = 0; i < lst_Subject.Length; i++)
                                     {
-                                        String item = CUtils.StrValue(lst_Subccr[i]);
+                                        String item = CUtils.StrValue(lst_Subject[i]);
                                         if (!CUtils.IsNullOrEmpty(item))
                                         {
                                             if (item.IndexOf("C=") >= 0)
@@ -477,7 +477,7 @@ namespace selletia.ESign.Application.Controllers
                                 }
                             }
 
-                            String timeZone = "";
+                            String utcTime = "";
                             RQ_Common request = new RQ_Common
                             {
                                 Tid = GetNextTId(),
@@ -490,7 +490,7 @@ namespace selletia.ESign.Application.Controllers
                                 c_K_DT_SysInfo info = rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo[0];
                                 if (!CUtils.IsNullOrEmpty(info.Remark))
                                 {
-                                    timeZone = info.Remark.Trim();
+                                    utcTime = info.Remark.Trim();
                                 }
                             }
                             double utcOffset = 7;
@@ -498,7 +498,7 @@ namespace selletia.ESign.Application.Controllers
                             {
                                 utcOffset = Convert.ToDouble(CUtils.StrValue(data.UtcOffset));
                             }
-                            DateTime currTime = CUtils.ConvertingUTCToLocalTime(timeZone, utcOffset);
+                            DateTime currTime = CUtils.ConvertingUTCToLocalTime(utcTime, utcOffset);
                             double notBefore_TotalMilliseconds = CUtils.TimeSpan(currTime, notBefore).TotalMilliseconds;
                             double notAfter_TotalMilliseconds = CUtils.TimeSpan(currTime, notAfter).TotalMilliseconds;
                             if (notBefore_TotalMilliseconds > 0 && notAfter_TotalMilliseconds < 0)
@@ -634,14 +634,14 @@ namespace selletia.ESign.Application.Controllers
                             GwPassword = CUtils.StrValue(signgate.GwPassword)
                         };
                         String apiAddress = CUtils.StrValue(signgate.AddressAPIs);
-                        String timeZone = "";
+                        String utcTime = "";
                         RT_Common rs = CommonService.Instance.WA_Common_GetDTime(request, apiAddress);
                         if (rs != null && rs.c_K_DT_Sys != null && rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo != null && rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo.Count > 0)
                         {
                             c_K_DT_SysInfo info = rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo[0];
                             if (!CUtils.IsNullOrEmpty(info.Remark))
                             {
-                                timeZone = info.Remark.Trim();
+                                utcTime = info.Remark.Trim();
                             }
                         }
                         double utcOffset = 7;
@@ -649,7 +649,7 @@ namespace selletia.ESign.Application.Controllers
                         {
                             utcOffset = Convert.ToDouble(CUtils.StrValue(data.UtcOffset));
                         }
-                        DateTime currTime = CUtils.ConvertingUTCToLocalTime(timeZone, utcOffset);
+                        DateTime currTime = CUtils.ConvertingUTCToLocalTime(utcTime, utcOffset);
                         String strDate = currTime.ToString("yyyy-MM-dd");
                         String strTimeStamp = currTime.ToString("HH:mm:ss");
                         String signingTime = String.Format("{0}T{1}", strDate, strTimeStamp);
@@ -778,14 +778,14 @@ namespace selletia.ESign.Application.Controllers
                             GwPassword = CUtils.StrValue(signgate.GwPassword)
                         };
                         String apiAddress = CUtils.StrValue(signgate.AddressAPIs);
-                        String timeZone = "";
+                        String utcTime = "";
                         RT_Common rs = CommonService.Instance.WA_Common_GetDTime(request, apiAddress);
                         if (rs != null && rs.c_K_DT_Sys != null && rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo != null && rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo.Count > 0)
                         {
                             c_K_DT_SysInfo info = rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo[0];
                             if (!CUtils.IsNullOrEmpty(info.Remark))
                             {
-                                timeZone = info.Remark.Trim();
+                                utcTime = info.Remark.Trim();
                             }
                         }
                         double utcOffset = 7;
@@ -793,7 +793,7 @@ namespace selletia.ESign.Application.Controllers
                         {
                             utcOffset = Convert.ToDouble(CUtils.StrValue(data.UtcOffset));
                         }
-                        DateTime currTime = CUtils.ConvertingUTCToLocalTime(timeZone, utcOffset);
+                        DateTime currTime = CUtils.ConvertingUTCToLocalTime(utcTime, utcOffset);
                         String strDate = currTime.ToString("yyyy-MM-dd");
                         String strTimeStamp = currTime.ToString("HH:mm:ss");
                         String signingTime = String.Format("{0}T{1}", strDate, strTimeStamp);
@@ -816,14 +816,14 @@ namespace selletia.ESign.Application.Controllers
                         GwPassword = CUtils.StrValue(signgate.GwPassword)
                     };
                     String apiAddress = CUtils.StrValue(signgate.AddressAPIs);
-                    String timeZone = "";
+                    String utcTime = "";
                     RT_Common rs = CommonService.Instance.WA_Common_GetDTime(request, apiAddress);
                     if (rs != null && rs.c_K_DT_Sys != null && rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo != null && rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo.Count > 0)
                     {
                         c_K_DT_SysInfo info = rs.c_K_DT_Sys.Lst_c_K_DT_SysInfo[0];
                         if (!CUtils.IsNullOrEmpty(info.Remark))
                         {
-                            timeZone = info.Remark.Trim();
+                            utcTime = info.Remark.Trim();
                         }
                     }
                     double utcOffset = 7;
@@ -831,7 +831,7 @@ namespace selletia.ESign.Application.Controllers
                     {
                         utcOffset = Convert.ToDouble(CUtils.StrValue(data.UtcOffset));
                     }
-                    DateTime currTime = CUtils.ConvertingUTCToLocalTime(timeZone, utcOffset);
+                    DateTime currTime = CUtils.ConvertingUTCToLocalTime(utcTime, utcOffset);
                     String strDate = currTime.ToString("yyyy-MM-dd");
                     String strTimeStamp = currTime.ToString("HH:mm:ss");
                     String signingTime = String.Format("{0}T{1}", strDate, strTimeStamp);

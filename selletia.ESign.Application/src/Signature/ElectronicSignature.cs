@@ -78,8 +78,8 @@ namespace selletia.ESign.Application.Signature {
                 CertSerial = cert.SerialNumber;
                 //2.Xử lý.
                 if (type.Equals("0")) {
-                    string dataB64 = signData.Data;
-                    string StringDecodeHtml = CUtils.XML_HttpUtility_HtmlEncode(dataB64);
+                    string xmlData = signData.Data;
+                    string StringDecodeHtml = CUtils.XML_HttpUtility_HtmlEncode(xmlData);
                     string StringDecode = CUtils.XML_HttpUtility_HtmlDecode(StringDecodeHtml);
                     //Convert
                     XmlDocument XmlDoc = new XmlDocument();
@@ -149,8 +149,8 @@ namespace selletia.ESign.Application.Signature {
                 CertSerial = cert.SerialNumber;
                 //2.Xử lý.
                 if (type.Equals("0")) {
-                    string dataB64 = signData.Data;
-                    string StringDecodeHtml = CUtils.XML_HttpUtility_HtmlEncode(dataB64);
+                    string xmlData = signData.Data;
+                    string StringDecodeHtml = CUtils.XML_HttpUtility_HtmlEncode(xmlData);
                     string StringDecode = CUtils.XML_HttpUtility_HtmlDecode(StringDecodeHtml);
                     //Convert
                     XmlDocument XmlDoc = new XmlDocument();
@@ -220,14 +220,14 @@ namespace selletia.ESign.Application.Signature {
                 CertSerial = cert.SerialNumber;
                 //2.Xử lý.
                 if (type.Equals("0")) {
-                    string dataB64 = signData.Data;
-                    string StringDecodeHtml = CUtils.XML_HttpUtility_HtmlEncode(dataB64);
+                    string xmlData = signData.Data;
+                    string StringDecodeHtml = CUtils.XML_HttpUtility_HtmlEncode(xmlData);
                     string StringDecode = CUtils.XML_HttpUtility_HtmlDecode(StringDecodeHtml);
                     //Convert
                     XmlDocument XmlDoc = new XmlDocument();
                     XmlDoc.XmlResolver = null;
                     try {
-                        XmlHelperExtentions.LoadString(XmlDoc, dataB64);
+                        XmlHelperExtentions.LoadString(XmlDoc, xmlData);
                     } catch (Exception ex) {
                         string _ErrMsg = ex.Message + "\r\n" + ex.StackTrace;
 
