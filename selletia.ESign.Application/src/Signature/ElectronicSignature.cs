@@ -35,6 +35,14 @@ namespace selletia.ESign.Application.Signature {
 
         public static string[] listType = { "0", "1", "2", "3" };
 
+        /// <summary>
+        /// A rectangle of SignType DIGITAL or SHORT puts a signature on its page; others sign nothing.
+        /// </summary>
+        private static bool IsSigning(SignatureRectangle rectangle) {
+            var SignType = CUtils.StrValue(rectangle.SignType).ToUpper();
+            return SignType.Equals("DIGITAL") || SignType.Equals("SHORT");
+        }
+
         #region signdata
         public static JsonResultEntry<SignData> Sign_TVAN(SignData signData) {
             var jsonResult = new JsonResultEntry<SignData>() {
@@ -557,10 +565,9 @@ namespace selletia.ESign.Application.Signature {
                                     PdfReader readerPdf = null;
                                     int current_position = 0;
                                     // After the last rectangle that signs, the output path stays on the file it wrote, which the answer reads.
-                                    int lastSigning = listSignatureRectangle.FindLastIndex(r => CUtils.StrValue(r.SignType).ToUpper().Equals("DIGITAL") || CUtils.StrValue(r.SignType).ToUpper().Equals("SHORT"));
+                                    int lastSigning = listSignatureRectangle.FindLastIndex(IsSigning);
                                     foreach (var ect in listSignatureRectangle) {
-                                        var SignType = CUtils.StrValue(ect.SignType).ToUpper();
-                                        if (SignType.Equals("DIGITAL") || SignType.Equals("SHORT")) {
+                                        if (IsSigning(ect)) {
                                             //1.. Lấy giờ ký.
                                             if (ect.TimeOfSigning == null) {
                                                 ect.TimeOfSigning = new SignDes() {
