@@ -40,14 +40,21 @@ namespace selletia.Tests
 
         private static byte[] TwoPagePdf()
         {
+            return Pdf(PageSize.A4, "Page 1", "Page 2");
+        }
+
+        private static byte[] Pdf(iTextSharp.text.Rectangle pageSize, params string[] pages)
+        {
             using (MemoryStream stream = new MemoryStream())
             {
-                Document document = new Document(PageSize.A4);
+                Document document = new Document(pageSize);
                 PdfWriter.GetInstance(document, stream);
                 document.Open();
-                document.Add(new Paragraph("Page 1"));
-                document.NewPage();
-                document.Add(new Paragraph("Page 2"));
+                foreach (string page in pages)
+                {
+                    document.NewPage();
+                    document.Add(new Paragraph(page));
+                }
                 document.Close();
                 return stream.ToArray();
             }
@@ -121,17 +128,7 @@ namespace selletia.Tests
         [Fact]
         public void TheBoxKeepsItsPlaceOnAPageOfAnotherSize()
         {
-            byte[] letter;
-            using (MemoryStream stream = new MemoryStream())
-            {
-                Document document = new Document(new iTextSharp.text.Rectangle(612, 792));
-                PdfWriter.GetInstance(document, stream);
-                document.Open();
-                document.Add(new Paragraph("Letter"));
-                document.Close();
-                letter = stream.ToArray();
-            }
-            Dictionary<string, object> request = Request("3", "letter.pdf", letter);
+            Dictionary<string, object> request = Request("3", "letter.pdf", Pdf(new iTextSharp.text.Rectangle(612, 792), "Letter"));
             request["SignatureRectangle"] = JsonConvert.SerializeObject(new[] { Rectangle(0) });
 
             AcroFields fields = SignedPdf(Stubs.Post(AgentRun.ServiceUrl + "SignData", request)).AcroFields;
