@@ -25,13 +25,23 @@ python3 stubs/signgate.py "$gateway_port" &
 gateway=$!
 python3 -m http.server "$host_port" --bind 127.0.0.1 --directory stubs/host >/dev/null 2>&1 &
 host=$!
-trap 'kill $gateway $host 2>/dev/null' EXIT
+errors=$(mktemp)
+trap 'kill $gateway $host 2>/dev/null; rm -f "$errors"' EXIT
 
 export MONO_IOMAP=all
 # Mono's X input method support crashes now and then under Xvfb.
 export MONO_WINFORMS_XIM_STYLE=disabled
-if [ -n "${DISPLAY:-}" ]; then
-  mono "$out/selletia.ESign.Application.exe"
-else
-  xvfb-run -a -s "-screen 0 1280x800x24" mono "$out/selletia.ESign.Application.exe"
-fi
+agent() {
+  if [ -n "${DISPLAY:-}" ]; then
+    mono "$out/selletia.ESign.Application.exe"
+  else
+    xvfb-run -a -s "-screen 0 1280x800x24" mono "$out/selletia.ESign.Application.exe"
+  fi
+}
+# Mono's self-host now and then fails to open the service (BeginAcceptChannel); a new start works.
+for try in 1 2 3 4 5; do
+  status=0
+  { agent 2>&1 >&3 3>&- | tee "$errors" >&2 3>&-; } 3>&1 || status=$?
+  [ "$status" -eq 1 ] && grep -q 'HttpSelfHostServer.BeginAcceptChannel' "$errors" || exit "$status"
+done
+exit 1
