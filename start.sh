@@ -39,7 +39,7 @@ agent() {
   fi
 }
 # Mono's self-host now and then fails to open the service (BeginAcceptChannel); a new start works.
-for try in 1 2 3 4 5; do
+for try in 1 2 3 4 5 6 7 8 9 10; do
   status=0
   { agent 2>&1 >&3 3>&- | tee "$errors" >&2 3>&-; } 3>&1 || status=$?
   [ "$status" -eq 1 ] && grep -q 'HttpSelfHostServer.BeginAcceptChannel' "$errors" || exit "$status"
